@@ -1,10 +1,10 @@
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
-using Telegram.Bot.Types.InputFiles;
 
 namespace TBotTimeManagment
 {
@@ -22,6 +22,8 @@ namespace TBotTimeManagment
             try
             {
                 Debug.Print("Инициализируем телеграмм бот...");
+                // An empty BotApiUrl means Telegram's own server.
+                var apiUrl = String.IsNullOrEmpty(XmlConfigManager.AppConfig.BotApiUrl) ? null : XmlConfigManager.AppConfig.BotApiUrl;
                 if (XmlConfigManager.AppConfig.EnableProxy)
                 {
                     // A proxy with credentials is used only when EnableProxy is set.
@@ -29,11 +31,11 @@ namespace TBotTimeManagment
                     proxy.Credentials = new NetworkCredential(XmlConfigManager.AppConfig.ProxyLogIn,
                         XmlConfigManager.AppConfig.ProxyPassword);
                     Debug.Print("Прокси: " + XmlConfigManager.AppConfig.ProxyAdress);
-                    Bot = new TelegramBotClient(token, proxy);
+                    Bot = new TelegramBotClient(new TelegramBotClientOptions(token, apiUrl), new HttpClient(new HttpClientHandler { Proxy = proxy }));
                 }
                 else
                 {
-                    Bot = new TelegramBotClient(token);
+                    Bot = new TelegramBotClient(new TelegramBotClientOptions(token, apiUrl));
                 }
 
                 ChanelId = new ChatId(chanel);
@@ -61,7 +63,7 @@ namespace TBotTimeManagment
                         return null;
                     }
 
-                    var res = await Bot.SendTextMessageAsync(ChanelId, msg);
+                    var res = await Bot.SendMessage(ChanelId, msg);
                     if (time == null)
                     {
                         time = DateTime.Now;
@@ -69,19 +71,19 @@ namespace TBotTimeManagment
                     return new PostLink(res.MessageId, time.Value + timeToDelete);
                 }
 
-                InputOnlineFile input;
+                InputFile input;
                 if (System.IO.File.Exists(img))
                 {
                     try
                     {
-                        input = new InputOnlineFile(System.IO.File.Open(img, System.IO.FileMode.Open), "PostImage");
+                        input = InputFile.FromStream(System.IO.File.Open(img, System.IO.FileMode.Open), "PostImage");
                     }
                     catch
                     {
                         return null;
                     }
                     // With a photo, msg is sent as its caption and may be empty.
-                    var res = await Bot.SendPhotoAsync(ChanelId, input, msg);
+                    var res = await Bot.SendPhoto(ChanelId, input, msg);
                     if (time == null)
                     {
                         time = DateTime.Now;
@@ -99,7 +101,7 @@ namespace TBotTimeManagment
                     return null;
                 }
 
-                var res = await Bot.SendTextMessageAsync(ChanelId, msg);
+                var res = await Bot.SendMessage(ChanelId, msg);
                 if (time == null)
                 {
                     time = DateTime.Now;
@@ -115,7 +117,7 @@ namespace TBotTimeManagment
         {
             try
             {
-                await Bot.DeleteMessageAsync(ChanelId, id);
+                await Bot.DeleteMessage(ChanelId, id);
             }
             catch
             {

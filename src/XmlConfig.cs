@@ -15,6 +15,10 @@ namespace TBotTimeManagment
         // Base settings
         public string BotToken { get; set; }
         public string PostChatId { get; set; }
+        /// <summary>
+        /// Address of the Bot API server, such as http://localhost:8081; empty means Telegram's own.
+        /// </summary>
+        public string BotApiUrl { get; set; }
 
         public string ProxyAdress { get; set; }
         public bool EnableProxy { get; set; }
@@ -102,8 +106,13 @@ namespace TBotTimeManagment
         public static readonly string SettingsFile = "Settings.xml";
         public static XmlConfig AppConfig { get; private set; }
 
+        /// <summary>
+        /// Must run before anything reads AppConfig. On any load error it prints the message, waits
+        /// for a key and exits with code 0.
+        /// </summary>
         public static void LoadSettings()
         {
+            Debug.Print("Загрузка конфигурации...");
             try
             {
                 // A missing file is replaced by a default config with all values zero, false or
@@ -121,11 +130,13 @@ namespace TBotTimeManagment
                     Debug.Print("Файл конфигурации успешно загружен. Данные инициализированы!");
                 }
             }
-            catch
+            catch(Exception e)
             {
-                // On any read or parse error AppConfig keeps its previous value, which is null on
-                // the first load.
+                // On any read or parse error the program stops, so AppConfig is never left null.
                 Debug.Print("ОШИБКА: Не могу загрузить файл конфигурации!");
+                Debug.Print("Ошибка загрузки конфигурации. Ошибка: {0}. Закрытие приложения...", e.Message);
+                Console.ReadKey();
+                Environment.Exit(0);
             }
         }
 
