@@ -123,7 +123,7 @@ namespace ApiServer
         }
 
         /// <summary>
-        /// The request's parameters: a JSON body, a multipart form (a file part as bytes) or the query.
+        /// The request's parameters: a JSON body or a multipart form (a file part as bytes).
         /// </summary>
         static JObject ReadFields(HttpListenerRequest request)
         {
@@ -137,8 +137,6 @@ namespace ApiServer
             if (type.StartsWith("application/json"))
                 return JObject.Parse(Encoding.UTF8.GetString(body));
             var fields = new JObject();
-            foreach (string key in request.QueryString)
-                fields[key] = request.QueryString[key];
             if (!type.StartsWith("multipart/form-data"))
                 return fields;
             var boundary = Encoding.ASCII.GetBytes("--" + type.Substring(type.IndexOf("boundary=") + 9).Trim('"'));
