@@ -252,19 +252,22 @@ namespace TBotTimeManagment
         }
 
         /// <summary>
-        /// Runs the tick body on a pool task and blocks until Wait returns. _MainTimer_Elapsed is
-        /// async void, so Wait only covers the part before its first await.
+        /// Runs the tick body on a pool task and blocks until the whole tick is over. The lock on
+        /// PostsToDelete keeps a second tick and the console commands out until then.
         /// </summary>
         private void MainTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            var tsk = new Task(() => { _MainTimer_Elapsed(sender, e); });
-            tsk.Start();
-            tsk.Wait();
+            lock (PostsToDelete)
+            {
+                var tsk = new Task(() => { _MainTimer_Elapsed(sender, e).Wait(); });
+                tsk.Start();
+                tsk.Wait();
+            }
         }
         /// <summary>
         /// Order per tick: fire due tasks, then delete expired posts, then save the remaining list.
         /// </summary>
-        private async void _MainTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private async Task _MainTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             foreach (ApplicationTask tsk in Tasks)
             {
@@ -276,11 +279,22 @@ namespace TBotTimeManagment
                     if (t != null)
                     {
                         // t is the scheduled time that fell due, not the current time.
-                        link = await tsk.Task(tsk.PostLiveTime, t);
-                        // Rebuilding the schedule moves every time already past today to tomorrow,
-                        // so this slot does not fire again on the next tick. A 09:00 slot run at
-                        // 09:00:20 becomes 09:00 tomorrow.
-                        tsk.ExecuteTime = ParseTime(tsk.PostTime);
+                        try
+                        {
+                            link = await tsk.Task(tsk.PostLiveTime, t);
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.Print("\r\n  (!)Пост не опубликован из-за ошибки: {0}", ex.Message);
+                            continue;
+                        }
+                        finally
+                        {
+                            // Rebuilding the schedule, after a failure too, moves every time already
+                            // past today to next week, so this slot does not fire again on the next
+                            // tick. A 09:00 slot run at 09:00:20 becomes 09:00 in a week.
+                            tsk.ExecuteTime = ParseTime(tsk.PostTime);
+                        }
                         if(link != null)
                         {
                             if (tsk.DeletePost)
@@ -329,9 +343,10 @@ namespace TBotTimeManagment
         }
 
         /// <summary>
-        /// DateTime.Parse puts each time string on today's date, and times already past roll to
-        /// tomorrow. At 10:00, "09:00" becomes tomorrow 09:00 and "18:00" stays today 18:00. Every
-        /// weekday's list is dated relative to today.
+        /// DateTime.Parse puts each time string on today's date; it is moved to the next date of its
+        /// weekday, and times already past today roll to next week. On a Monday at 10:00, Monday's
+        /// "09:00" becomes next Monday 09:00, "18:00" stays today 18:00, and Tuesday's "08:00" is
+        /// tomorrow 08:00.
         /// </summary>
         private List<DateTime>[] ParseTime(PostTime times)
         {
@@ -341,9 +356,9 @@ namespace TBotTimeManagment
                 List<DateTime> list = new List<DateTime>();
                 foreach(var t in times.GetTimeSet(day))
                 {
-                    DateTime temp = DateTime.Parse(t);
+                    DateTime temp = DateTime.Parse(t).AddDays(((int)day - (int)DateTime.Now.DayOfWeek + 7) % 7);
                     if (temp < DateTime.Now)
-                        temp = temp.AddDays(1d);
+                        temp = temp.AddDays(7d);
                     list.Add(temp);
                 }
                 listArray[(int)day] = list;
@@ -417,15 +432,18 @@ namespace TBotTimeManagment
 
         public void SaveState()
         {
-            SaveLinks(PostsToDelete);
+            lock (PostsToDelete)
+                SaveLinks(PostsToDelete);
         }
 
         public void GetToDelete()
         {
-            foreach(var link in PostsToDelete)
-            {
-                Console.WriteLine("\t {0} [id = {1}] время удаления: {2} ({3})", link.Name, link.PostID, link.TimeLeft, link.TimeLeft- DateTime.Now);
-            }
+            // A test post that could not be sent leaves a null entry until the next tick.
+            lock (PostsToDelete)
+                foreach(var link in PostsToDelete.Where(x => x != null))
+                {
+                    Console.WriteLine("\t {0} [id = {1}] время удаления: {2} ({3})", link.Name, link.PostID, link.TimeLeft, link.TimeLeft- DateTime.Now);
+                }
         }
 
         /// <summary>
@@ -435,7 +453,10 @@ namespace TBotTimeManagment
         public void TestContentPost(FileContentManager.ContentType content, DayOfWeek day)
         {
             var c = FileContentManager.GetContent(content, day);
-            PostsToDelete.Add(Program.TBot.SendMessage(c.Text, c.Image, null, new TimeSpan(0, 1, 0)).Result);
+            // Nothing is sent when the folder is missing.
+            if (c != null)
+                lock (PostsToDelete)
+                    PostsToDelete.Add(Program.TBot.SendMessage(c.Text, c.Image, null, new TimeSpan(0, 1, 0)).Result);
         }
 
         public void TestHoroscope(bool full = false)
@@ -450,7 +471,7 @@ namespace TBotTimeManagment
                   ScrapSiteManager.ScreenshotEnum.Default, 6000, false);
                 scrapper0.Result.Save("test_horoscope.png");
                 scrapper0.CloseBrowser();
-                PostsToDelete.Add(Program.TBot.SendMessage(FileContentManager.GetTextContent(XmlConfigManager.AppConfig.HoroscopeTextPath), "test_horoscope.png", null, new TimeSpan(0, 1, 0)).Result);
+                lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(FileContentManager.GetTextContent(XmlConfigManager.AppConfig.HoroscopeTextPath), "test_horoscope.png", null, new TimeSpan(0, 1, 0)).Result);
                 return;
             }
             var scrapper = new ScrapSiteManager(
@@ -459,7 +480,7 @@ namespace TBotTimeManagment
                 ScrapSiteManager.ScreenshotEnum.Horoscope, 6000, false);
             scrapper.Result.Save("test_horoscope.png");
             scrapper.CloseBrowser();
-            PostsToDelete.Add(Program.TBot.SendMessage(FileContentManager.GetTextContent(XmlConfigManager.AppConfig.HoroscopeTextPath), "test_horoscope.png", null, new TimeSpan(0, 1, 0)).Result);
+            lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(FileContentManager.GetTextContent(XmlConfigManager.AppConfig.HoroscopeTextPath), "test_horoscope.png", null, new TimeSpan(0, 1, 0)).Result);
         }
 
         public void TestCrypto(bool full = false)
@@ -474,7 +495,7 @@ namespace TBotTimeManagment
                   ScrapSiteManager.ScreenshotEnum.Default, 6000, true);
                 scrapper0.Result.Save("test_crypto.png");
                 scrapper0.CloseBrowser();
-                PostsToDelete.Add(Program.TBot.SendMessage(null, "test_crypto.png", null, new TimeSpan(0, 1, 0)).Result);// 1 мин = 0.016666666666666666 ч
+                lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(null, "test_crypto.png", null, new TimeSpan(0, 1, 0)).Result);// 1 мин = 0.016666666666666666 ч
                 return;
             }
             var scrapper = new ScrapSiteManager(
@@ -483,7 +504,7 @@ namespace TBotTimeManagment
                 ScrapSiteManager.ScreenshotEnum.CryptoCurrency, 6000, true);
             scrapper.Result.Save("test_crypto.png");
             scrapper.CloseBrowser();
-            PostsToDelete.Add(Program.TBot.SendMessage(null, "test_crypto.png", null, new TimeSpan(0, 1, 0)).Result);
+            lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(null, "test_crypto.png", null, new TimeSpan(0, 1, 0)).Result);
         }
 
         public void VkTest()
@@ -491,7 +512,7 @@ namespace TBotTimeManagment
             Program.VkManager.PrepareTest();
             var vkPost = Program.VkManager.GetWallPost().Result;
             if(vkPost != null)
-                PostsToDelete.Add(Program.TBot.SendMessage(vkPost.Text, vkPost.Image, null, new TimeSpan(0, 1, 0)).Result);
+                lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(vkPost.Text, vkPost.Image, null, new TimeSpan(0, 1, 0)).Result);
         }
     }
 }

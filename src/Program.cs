@@ -119,16 +119,14 @@ namespace TBotTimeManagment
             Console.WriteLine("Тест регулярных постов.");
             Console.Write("День недели(0 - 6):");
             // The day number follows DayOfWeek, with 0 for Sunday.
-            int d = Convert.ToInt32(Console.ReadLine());
-            if (d < 0 || d > 6)
+            if (!int.TryParse(Console.ReadLine(), out int d) || d < 0 || d > 6)
             {
                 Console.WriteLine("Неверный аргумент!");
                 TestContentPost();
             }
             Console.Write("Тип поста(0 - утро/1 - вечер/2 - ночь/3 - день/4 - месяц):");
             // The type number follows the order of FileContentManager.ContentType.
-            int t = Convert.ToInt32(Console.ReadLine());
-            if (t < 0 || t > 4)
+            if (!int.TryParse(Console.ReadLine(), out int t) || t < 0 || t > 4)
             {
                 Console.WriteLine("Неверный аргумент!");
                 TestContentPost();

@@ -13,17 +13,21 @@ namespace TBotTimeManagment.Tests
             using (var api = new StandIn())
             {
                 Sample.Save(Sample.Settings(api, folder), folder);
+                // Thursday's month folder is missing, Friday's has no image: neither sends, nor stops the bot.
+                System.IO.Directory.Delete(System.IO.Path.Combine(folder, "month\\Thursday"), true);
+                System.IO.File.Delete(System.IO.Path.Combine(folder, "month\\Friday", "post.png"));
                 using (var bot = Sample.StartBot(api, folder))
                 {
                     bot.Type("cls",
-                        "test:Routine", "7", "3", "9", "3", "3",
+                        "test:Routine", "4", "4", "test:Routine", "5", "4", "getToDelete",
+                        "test:Routine", "x", "7", "3", "9", "3", "3",
                         "test:Horoscope", "maybe",
                         "test:Horoscope", "false",
                         "test:Crypto", "true",
                         "test:Vk",
                         "getToDelete", "exit");
                     Assert.Equal(0, bot.WaitForExit(150));
-                    Assert.Equal(2, bot.Output.Split(new[] { "Неверный аргумент!" }, System.StringSplitOptions.None).Length - 1);
+                    Assert.Equal(3, bot.Output.Split(new[] { "Неверный аргумент!" }, System.StringSplitOptions.None).Length - 1);
                     Assert.Contains("Неверное значение!", bot.Output);
 
                     var sent = api.Sent;

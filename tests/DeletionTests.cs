@@ -13,7 +13,7 @@ namespace TBotTimeManagment.Tests
     {
         public readonly StandIn Api = new StandIn();
         public readonly string Folder = Run.NewFolder();
-        public readonly string FirstList, SecondList, ListAfterDeletion;
+        public readonly string FirstList, SecondList, ListAfterDeletion, SecondOutput;
 
         public DeletionRun()
         {
@@ -28,6 +28,10 @@ namespace TBotTimeManagment.Tests
 
             config.MorningPostEnabled = true;
             config.MorningPostTime = Sample.Today(DateTime.Now.AddMinutes(-1));
+            // A noon post due on the first tick, with today's folder missing.
+            config.NoonPostEnabled = true;
+            config.NoonPostTime = Sample.Today(DateTime.Now.AddSeconds(5));
+            Directory.Delete(Path.Combine(Folder, "noon\\" + DateTime.Now.DayOfWeek), true);
             Sample.Save(config, Folder);
             using (var bot = Sample.StartBot(Api, Folder))
             {
@@ -40,6 +44,7 @@ namespace TBotTimeManagment.Tests
                 bot.Type("getToDelete", "exit");
                 bot.WaitForExit(60);
                 ListAfterDeletion = ListedPosts(bot.Output.Substring(bot.Output.LastIndexOf("*** Посты на удаление ***")));
+                SecondOutput = bot.Output;
             }
         }
 
@@ -80,6 +85,13 @@ namespace TBotTimeManagment.Tests
         {
             // The second run had two ticks or more before the deletion, and sent nothing.
             Assert.Single(run.Api.Sent);
+        }
+
+        [Fact]
+        public void AFailedPostIsReportedOnceAndTheBotGoesOn()
+        {
+            // The noon post failed on the first tick; the bot went on to the deletion, and did not try the slot again.
+            Assert.Single(run.SecondOutput.Split('\n'), l => l.Contains("(!)Пост не опубликован из-за ошибки"));
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Xunit;
 
 namespace TBotTimeManagment.Tests
@@ -57,6 +60,22 @@ namespace TBotTimeManagment.Tests
             var both = FileContentManager.GetContent(FileContentManager.ContentType.Evening, DayOfWeek.Friday);
             Assert.Equal(Path.Combine(dir + "\\Friday", "c.jpg"), both.Image);
             Assert.Equal("text", both.Text);
+        }
+
+        [Fact]
+        public void ScheduleDatesEachWeekdaysTimesOnThatWeekdaysNextDate()
+        {
+            // The rule shows only on another weekday, so the private ParseTime is called directly.
+            var parseTime = typeof(ApplicationTaskProvider).GetMethod("ParseTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            var today = DateTime.Today;
+            var times = new PostTime();
+            times.GetTimeSet(today.AddDays(1).DayOfWeek).Add("23:59:59");
+            times.GetTimeSet(today.DayOfWeek).Add("00:00:00");
+
+            var lists = (List<DateTime>[])parseTime.Invoke(FormatterServices.GetUninitializedObject(typeof(ApplicationTaskProvider)), new object[] { times });
+            // Tomorrow's time, though still ahead today, is tomorrow's; today's time already past is next week's.
+            Assert.Equal(today.AddDays(2).AddSeconds(-1), Assert.Single(lists[(int)today.AddDays(1).DayOfWeek]));
+            Assert.Equal(today.AddDays(7), Assert.Single(lists[(int)today.DayOfWeek]));
         }
 
         [Fact]
