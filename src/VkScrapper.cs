@@ -47,7 +47,9 @@ namespace TBotTimeManagment
                 if (notNullPost[0].Date > LastPost)
                 {
                     string text = notNullPost[0].Text;
-                    if (notNullPost[0].Attachment.Type == typeof(Photo))
+                    // A post without a photo goes out as text only.
+                    string img = "null";
+                    if (notNullPost[0].Attachment?.Type == typeof(Photo))
                     {
                         var v = notNullPost[0].Attachment.Instance as Photo;
                         using (WebClient wc = new WebClient())
@@ -56,9 +58,10 @@ namespace TBotTimeManagment
                             // each time.
                             wc.DownloadFile(v.Sizes[v.Sizes.Count - 1].Src, VkImgPath);
                         }
+                        img = VkImgPath;
                     }
                     LastPost = notNullPost[0].Date;
-                    return new FileContentManager.ImgTextPair(VkImgPath, text);
+                    return new FileContentManager.ImgTextPair(img, text);
                 }
                 // Null means nothing newer; the "null" pair below means none of the 16 posts has
                 // text.

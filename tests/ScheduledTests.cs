@@ -36,6 +36,8 @@ namespace TBotTimeManagment.Tests
             // The VK task is the last one of a tick.
             Bot.WaitFor(o => o.Contains("Удалятся не будет"));
             SentInFirstTick = Api.Sent.Count;
+            // A newer post with no attachment comes before the second tick.
+            Api.WriteWall(Api.Post(2, 1765600000, "Пост группы с фото", true), Api.Post(4, 1765800000, "Текст без вложений", false));
             Bot.Type("getToDelete");
             // Each tick ends by writing Links.bin: wait for the second one to write it.
             var links = Path.Combine(folder, "Links.bin");
@@ -82,13 +84,15 @@ namespace TBotTimeManagment.Tests
         }
 
         [Fact]
-        public void NewestVkPostWithTextIsRepostedOnceWithItsPhotoAndNotDeleted()
+        public void NewestVkPostWithTextIsRepostedOnceWithItsPhotoIfAnyAndNotDeleted()
         {
             var post = Assert.Single(run.Api.Sent, s => s.Text.StartsWith("Пост группы") || s.Text.StartsWith("Старый"));
             Assert.Equal("Пост группы с фото", post.Text);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Run.Root, "stubs", "data", "vk-photo.png")), File.ReadAllBytes(post.Photo));
             Assert.DoesNotContain("[id = " + post.Id + "]", run.Bot.Output);
-            Assert.Equal(run.SentInFirstTick, run.Api.Sent.Count);
+            Assert.Equal(run.SentInFirstTick + 1, run.Api.Sent.Count);
+            var added = run.Api.Sent.Last();
+            Assert.Equal(("Текст без вложений", (string)null), (added.Text, added.Photo));
         }
     }
 }
