@@ -120,7 +120,8 @@ namespace TBotTimeManagment
             var h = Convert.ToInt32(SnapShotRect.Height * Result.Height);
 
             // The crop rectangle must lie inside the screenshot, or Clone throws.
-            Result = Result.Clone(new Rectangle(x, y, w, h), Result.PixelFormat);
+            using (var full = Result)
+                Result = full.Clone(new Rectangle(x, y, w, h), full.PixelFormat);
         }
         private void MakeScreenAttach()
         {
@@ -168,12 +169,14 @@ namespace TBotTimeManagment
 
             // The logo text starts 40 px to the right of the icon.
             Rectangle rtname = new Rectangle(petPoint.X + ico.Width + 40, (ico.Height) / 2, 0, ico.Height);
+            ico.Dispose();
             StringFormat sfName = new StringFormat();
             sfName.Alignment = StringAlignment.Near;
             sfName.LineAlignment = StringAlignment.Center;
             resGrid.DrawString(XmlConfigManager.AppConfig.LogoText, new Font("Tahoma", 16, FontStyle.Bold), Brushes.AntiqueWhite, rtname, sfName);
             resGrid.Save();
 
+            Result.Dispose();
             Result = result;
 
             // Only this path disposes the browser; the other screenshot types need CloseBrowser.

@@ -71,7 +71,7 @@ namespace TBotTimeManagment
                     return new PostLink(res.MessageId, time.Value + timeToDelete);
                 }
 
-                InputFile input;
+                InputFileStream input;
                 if (System.IO.File.Exists(img))
                 {
                     try
@@ -83,7 +83,10 @@ namespace TBotTimeManagment
                         return null;
                     }
                     // With a photo, msg is sent as its caption and may be empty.
-                    var res = await Bot.SendPhoto(ChanelId, input, msg);
+                    // The file is closed once the photo is sent, or the send fails.
+                    Message res;
+                    using (input.Content)
+                        res = await Bot.SendPhoto(ChanelId, input, msg);
                     if (time == null)
                     {
                         time = DateTime.Now;
