@@ -369,9 +369,9 @@ namespace TBotTimeManagment
         /// <summary>
         /// Returns the first due entry in list order, not the earliest one, or null if none is due.
         /// </summary>
-        private DateTime? IsTime(List<DateTime> timeArrayy)
+        private DateTime? IsTime(List<DateTime> times)
         {
-            foreach(var t in timeArrayy)
+            foreach(var t in times)
             {
                 if(DateTime.Now >= t)
                     return t;
@@ -465,12 +465,12 @@ namespace TBotTimeManagment
             // test_horoscope.png.
             if(full)
             {
-                var scrapper0 = new ScrapSiteManager(
+                var fullScrapper = new ScrapSiteManager(
                   XmlConfigManager.AppConfig.HoroscopeUrl,
                   XmlConfigManager.AppConfig.HoroscopeInfoRect,
                   ScrapSiteManager.ScreenshotEnum.Default, 6000, false);
-                scrapper0.Result.Save("test_horoscope.png");
-                scrapper0.CloseBrowser();
+                fullScrapper.Result.Save("test_horoscope.png");
+                fullScrapper.CloseBrowser();
                 lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(FileContentManager.GetTextContent(XmlConfigManager.AppConfig.HoroscopeTextPath), "test_horoscope.png", null, new TimeSpan(0, 1, 0)).Result);
                 return;
             }
@@ -489,12 +489,12 @@ namespace TBotTimeManagment
             // test_crypto.png.
             if (full)
             {
-                var scrapper0 = new ScrapSiteManager(
+                var fullScrapper = new ScrapSiteManager(
                   XmlConfigManager.AppConfig.CryptoCurrencyUrl,
                   XmlConfigManager.AppConfig.CryptoCurrencyInfoRect,
                   ScrapSiteManager.ScreenshotEnum.Default, 6000, true);
-                scrapper0.Result.Save("test_crypto.png");
-                scrapper0.CloseBrowser();
+                fullScrapper.Result.Save("test_crypto.png");
+                fullScrapper.CloseBrowser();
                 lock (PostsToDelete) PostsToDelete.Add(Program.TBot.SendMessage(null, "test_crypto.png", null, new TimeSpan(0, 1, 0)).Result);// 1 мин = 0.016666666666666666 ч
                 return;
             }

@@ -35,7 +35,7 @@ namespace TBotTimeManagment
                 case "exit": Exit(); break;
                 case "test:Routine": TestContentPost(); break;
                 case "test:Horoscope": TestHoroscope(); break;
-                case "test:Crypto": TestCrypt(); break;
+                case "test:Crypto": TestCrypto(); break;
                 case "test:Vk": TestVk(); break;
                 case "getToDelete": GetToDelete(); break;
                 default: Console.WriteLine("Команда не распознана!"); break;
@@ -93,7 +93,7 @@ namespace TBotTimeManagment
             Readcommands();
         }
 
-        private static void TestCrypt()
+        private static void TestCrypto()
         {
             Console.WriteLine("Тест поста-криптовалют");
             Console.Write("Полный снимок(false - нет/true - да):");

@@ -19,7 +19,7 @@ namespace TBotTimeManagment
         private ChromiumWebBrowser Browser;
         private ImageCutRectangle SnapShotRect;
         private ScreenshotEnum ScreenType;
-        private int ScreenDalay;
+        private int ScreenDelay;
         private string Url;
 
         public enum ScreenshotEnum
@@ -37,7 +37,7 @@ namespace TBotTimeManagment
         {
             ScreenType = screenType;
             SnapShotRect = snapShotRect;
-            ScreenDalay = screenDelay;
+            ScreenDelay = screenDelay;
             Url = url;
 
             Browser = new ChromiumWebBrowser(url);
@@ -49,13 +49,13 @@ namespace TBotTimeManagment
         {
             Debug.Print("Начат захват изображения с ресурса {0}...", Url);
             // A fixed wait rather than a load event gives the page time to render before capture.
-            Task.Delay(ScreenDalay).Wait();
+            Task.Delay(ScreenDelay).Wait();
 
             if (click)
             {
                 // With a click, the page gets a second wait so the element is in place before it
                 // is clicked.
-                Task.Delay(ScreenDalay).Wait();
+                Task.Delay(ScreenDelay).Wait();
                 //изменяем координаты клика исходя из кода элемента 
                 var x = Browser.Size.Width / 2;
                 // The click goes to the horizontal centre, 93% down the frame; for a 1000 px high
@@ -98,9 +98,9 @@ namespace TBotTimeManagment
             /// Expects JSON like {"USD_RUB":{"val":...}} under the pair name and returns the
             /// rounded value as text in the current culture.
             /// </summary>
-            public static async Task<string> GetCurrencyRate(string host, string pair, string quertySuffix = "&compact=y", int digits = 2)
+            public static async Task<string> GetCurrencyRate(string host, string pair, string querySuffix = "&compact=y", int digits = 2)
             {
-                string url = host + pair + quertySuffix;
+                string url = host + pair + querySuffix;
                 WebClient webClient = new WebClient();
 
                 // The value is parsed with the invariant culture, so a decimal point is read
@@ -164,11 +164,11 @@ namespace TBotTimeManagment
             Image ico = Image.FromFile(XmlConfigManager.AppConfig.WatermarkIcoPath);
             // The icon's right edge sits at the centre; at 1000 px wide with a 100 px icon, x =
             // 400.
-            Point petPoint = new Point(result.Width / 2 - ico.Width, 0);
-            resGrid.DrawImage(ico, petPoint);
+            Point icoPoint = new Point(result.Width / 2 - ico.Width, 0);
+            resGrid.DrawImage(ico, icoPoint);
 
             // The logo text starts 40 px to the right of the icon.
-            Rectangle rtname = new Rectangle(petPoint.X + ico.Width + 40, (ico.Height) / 2, 0, ico.Height);
+            Rectangle rtname = new Rectangle(icoPoint.X + ico.Width + 40, (ico.Height) / 2, 0, ico.Height);
             ico.Dispose();
             StringFormat sfName = new StringFormat();
             sfName.Alignment = StringAlignment.Near;

@@ -11,13 +11,13 @@ namespace TBotTimeManagment
     public class TelegramManager
     {
         private TelegramBotClient Bot;
-        private ChatId ChanelId;
+        private ChatId ChannelId;
                 
         /// <summary>
-        /// On any error only the message is printed, and Bot or ChanelId stays null for later
+        /// On any error only the message is printed, and Bot or ChannelId stays null for later
         /// calls.
         /// </summary>
-        public TelegramManager(string token, string chanel)
+        public TelegramManager(string token, string channel)
         {
             try
             {
@@ -38,7 +38,7 @@ namespace TBotTimeManagment
                     Bot = new TelegramBotClient(new TelegramBotClientOptions(token, apiUrl));
                 }
 
-                ChanelId = new ChatId(chanel);
+                ChannelId = new ChatId(channel);
             }
             catch (Exception e)
             {
@@ -63,7 +63,7 @@ namespace TBotTimeManagment
                         return null;
                     }
 
-                    var res = await Bot.SendMessage(ChanelId, msg);
+                    var res = await Bot.SendMessage(ChannelId, msg);
                     if (time == null)
                     {
                         time = DateTime.Now;
@@ -86,7 +86,7 @@ namespace TBotTimeManagment
                     // The file is closed once the photo is sent, or the send fails.
                     Message res;
                     using (input.Content)
-                        res = await Bot.SendPhoto(ChanelId, input, msg);
+                        res = await Bot.SendPhoto(ChannelId, input, msg);
                     if (time == null)
                     {
                         time = DateTime.Now;
@@ -104,7 +104,7 @@ namespace TBotTimeManagment
                     return null;
                 }
 
-                var res = await Bot.SendMessage(ChanelId, msg);
+                var res = await Bot.SendMessage(ChannelId, msg);
                 if (time == null)
                 {
                     time = DateTime.Now;
@@ -120,7 +120,7 @@ namespace TBotTimeManagment
         {
             try
             {
-                await Bot.DeleteMessage(ChanelId, id);
+                await Bot.DeleteMessage(ChannelId, id);
             }
             catch
             {
