@@ -13,7 +13,7 @@ namespace TBotTimeManagment
     /// </summary>
     class ApplicationTaskProvider
     {
-        private const string PostLinksPath = "Links.bin";//Linkspath
+        private const string PostLinksPath = "Links.bin";
         private const string CryptoImgPath = @"Data\LastCrypto.png";
         private const string HoroscopeImgPath = @"Data\LastHoroscope.png";
         private Timer MainTimer;
@@ -259,9 +259,7 @@ namespace TBotTimeManagment
         {
             lock (PostsToDelete)
             {
-                var tsk = new Task(() => { _MainTimer_Elapsed(sender, e).Wait(); });
-                tsk.Start();
-                tsk.Wait();
+                Task.Run(() => _MainTimer_Elapsed(sender, e)).Wait();
             }
         }
         /// <summary>

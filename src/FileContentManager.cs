@@ -78,8 +78,7 @@ namespace TBotTimeManagment
             if (txt == null || txt.Count() == 0)
                 return null;
             Random rnd = new Random();
-            var te = File.ReadAllText(txt.ElementAt(rnd.Next(txt.Count())));
-            return te;
+            return File.ReadAllText(txt.ElementAt(rnd.Next(txt.Count())));
         }
 
         private static string GetDayOfWeekDir(DayOfWeek day)

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using Telegram.Bot.Types;
 
 namespace TBotTimeManagment
 {
