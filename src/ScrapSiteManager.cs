@@ -157,15 +157,15 @@ namespace TBotTimeManagment
 
             // The final image is the header strip stacked above the cropped page.
             Bitmap result = new Bitmap(Result.Width, Result.Height + attach.Height);
-            Graphics resGrid = Graphics.FromImage(result);
-            resGrid.DrawImage(attach, new Point());
-            resGrid.DrawImage(Result, new Point(0, attach.Height));
+            Graphics resultGr = Graphics.FromImage(result);
+            resultGr.DrawImage(attach, new Point());
+            resultGr.DrawImage(Result, new Point(0, attach.Height));
 
             Image ico = Image.FromFile(XmlConfigManager.AppConfig.WatermarkIcoPath);
             // The icon's right edge sits at the centre; at 1000 px wide with a 100 px icon, x =
             // 400.
             Point icoPoint = new Point(result.Width / 2 - ico.Width, 0);
-            resGrid.DrawImage(ico, icoPoint);
+            resultGr.DrawImage(ico, icoPoint);
 
             // The logo text starts 40 px to the right of the icon.
             Rectangle rtname = new Rectangle(icoPoint.X + ico.Width + 40, (ico.Height) / 2, 0, ico.Height);
@@ -173,8 +173,8 @@ namespace TBotTimeManagment
             StringFormat sfName = new StringFormat();
             sfName.Alignment = StringAlignment.Near;
             sfName.LineAlignment = StringAlignment.Center;
-            resGrid.DrawString(XmlConfigManager.AppConfig.LogoText, new Font("Tahoma", 16, FontStyle.Bold), Brushes.AntiqueWhite, rtname, sfName);
-            resGrid.Save();
+            resultGr.DrawString(XmlConfigManager.AppConfig.LogoText, new Font("Tahoma", 16, FontStyle.Bold), Brushes.AntiqueWhite, rtname, sfName);
+            resultGr.Save();
 
             Result.Dispose();
             Result = result;
